@@ -4,14 +4,18 @@ namespace AlwaysHome
 {
     class AppConstant
     {
-        public static string host = "www.talvalin.example";
+        /// <summary>
+        /// ALWAYSHOME_HOST and ALWAYSHOME_SERVER_IPS (a comma list), read once, replace host and
+        /// server_ips, e.g. to point the client at a server on this machine.
+        /// </summary>
+        public static string host = Environment.GetEnvironmentVariable("ALWAYSHOME_HOST") ?? "www.talvalin.example";
 
         /// <summary>
         /// Starts empty until a server address is chosen, presumably from server_ips.
         /// </summary>
         public static String current_use_server_ip = "";
 
-        public static String[] server_ips = { "203.0.113.1",
+        public static String[] server_ips = Environment.GetEnvironmentVariable("ALWAYSHOME_SERVER_IPS")?.Split(',') ?? new String[] { "203.0.113.1",
                                               "203.0.113.2",
                                               "203.0.113.3",
                                               "203.0.113.4",

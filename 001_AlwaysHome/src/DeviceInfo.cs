@@ -18,7 +18,7 @@ namespace AlwaysHome
         // 系统版本
         public string OsVersion;
 
-        private static string loginPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\HomingSystems";
+        private static string loginPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\TalvaLin";
 
         static private DeviceInfo singletonDeviceInfo = null;
         /// <summary>

@@ -735,8 +735,8 @@ namespace AlwaysHome
                             if (dialog.ShowDialog() == DialogResult.Cancel)
                             {
                                 isStarting = false;
+                                return;
                             }
-                            return;
                         }
                         else if (userConfigurationInfo.CurrentDeviceNum >= userConfigurationInfo.MaxDeviceNum)
                         {
@@ -751,6 +751,7 @@ namespace AlwaysHome
                 }
                 else
                 {
+                    isStarting = false;
                     if (userConfigurationInfo.PlanStatus.Equals("NoPlan"))
                     {
                         MessageBox.Show("There is no subscription plan. Please purchase a plan or try the free trial plan to continue.");

@@ -17,7 +17,7 @@ namespace AlwaysHome
         /// connected; StopIVN disposes it, which leaves this manager unable to serve a second
         /// StartIVN.
         /// </summary>
-        NamedPipeServerStream pipeServer = new NamedPipeServerStream("ivnpipe", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+        NamedPipeServerStream pipeServer = new NamedPipeServerStream("ivnpipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         Thread pipeThread = null;
         string ivnLog = "";
         object ivnLogLock = new object();
@@ -68,24 +68,32 @@ namespace AlwaysHome
             ivnProcess.StartInfo.FileName = ivnPath;
             ivnProcess.StartInfo.UseShellExecute = false;
             ivnProcess.StartInfo.CreateNoWindow = true;
+            ivnProcess.StartInfo.RedirectStandardOutput = true;
+            ivnProcess.StartInfo.RedirectStandardError = true;
             ivnProcess.Start();
+            Thread logThread = new Thread(new ParameterizedThreadStart(ivnLogThreadFunc));
+            logThread.IsBackground = true;
+            logThread.Start(ivnProcess);
         }
 
         /// <summary>
         /// Alternates between stdout and stderr, one line each per pass, sleeping 500 ms on
-        /// whichever stream is at its end.
+        /// whichever stream has no line ready, so a quiet stream never holds up the other.
         /// </summary>
         private void ivnLogThreadFunc(object arg)
         {
             Process ivn_process = (Process)arg;
             char[] buf = new char[256];
+            System.Threading.Tasks.Task<string> outLine = ivn_process.StandardOutput.ReadLineAsync();
+            System.Threading.Tasks.Task<string> errLine = ivn_process.StandardError.ReadLineAsync();
 
             // read all output
             while (true)
             {
-                if (!ivn_process.StandardOutput.EndOfStream)
+                if (outLine.IsCompleted && outLine.Result != null)
                 {
-                    string line = ivn_process.StandardOutput.ReadLine();
+                    string line = outLine.Result;
+                    outLine = ivn_process.StandardOutput.ReadLineAsync();
                     if (line.Length > 0)
                         lock (ivnLogLock)
                         {
@@ -103,9 +111,10 @@ namespace AlwaysHome
                     Thread.Sleep(500);
                 }
 
-                if (!ivn_process.StandardError.EndOfStream)
+                if (errLine.IsCompleted && errLine.Result != null)
                 {
-                    string line = ivn_process.StandardError.ReadLine();
+                    string line = errLine.Result;
+                    errLine = ivn_process.StandardError.ReadLineAsync();
                     if (line.Length > 0)
                         lock (ivnLogLock)
                         {

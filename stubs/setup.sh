@@ -1,0 +1,36 @@
+#!/usr/bin/env bash
+# Makes this Debian machine ready to build, run and test both programs under Mono: installs the
+# packages, builds the programs and the stand-ins, maps the Windows DLL names to the native
+# stand-ins in Mono's per-user config, and puts the stand-in C runtime where checkCRuntime looks.
+set -euo pipefail
+top=$(cd "$(dirname "$0")/.." && pwd)
+cd "$top"
+
+packages="mono-devel libmono-system-windows-forms4.0-cil fonts-crosextra-caladea xvfb xauth xdotool trayer imagemagick iproute2 gcc pkg-config"
+if ! dpkg -s $packages >/dev/null 2>&1; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
+fi
+
+gcc -shared -fPIC -O2 -Wall -o stubs/winapi/libwinapi.so stubs/winapi/winapi.c $(pkg-config --cflags mono-2) -lpthread
+gcc -shared -fPIC -O2 -Wall -o stubs/libivn/libivn.so stubs/libivn/libivn.c -lpthread
+dotnet build stubs/server/server.csproj -o stubs/server/bin -nologo -v:q
+dotnet build 001_AlwaysHome/AlwaysHome.csproj -nologo -v:q
+
+winapi="$top/stubs/winapi/libwinapi.so"
+mkdir -p "$HOME/.mono"
+cat > "$HOME/.mono/config" <<CONFIG
+<configuration>
+  <dllmap dll="i:user32.dll" target="$winapi"/>
+  <dllmap dll="i:user32" target="$winapi"/>
+  <dllmap dll="i:wininet.dll" target="$winapi"/>
+  <dllmap dll="i:msi.dll" target="$winapi"/>
+  <dllmap dll="i:kernel32.dll" target="$winapi"/>
+  <dllmap dll="i:kernel32.dll " target="$winapi"/>
+  <dllmap dll="i:iphlpapi.dll" target="$winapi"/>
+  <dllmap dll="i:libivn.dll" target="$top/stubs/libivn/libivn.so"/>
+</configuration>
+CONFIG
+
+# Under Mono the System folders are "", so checkCRuntime looks for \api-ms-win-crt-runtime-l1-1-0.dll.
+cp "$winapi" /api-ms-win-crt-runtime-l1-1-0.dll

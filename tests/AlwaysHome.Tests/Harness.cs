@@ -1,0 +1,237 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AlwaysHome.Tests
+{
+    /// <summary>
+    /// What the tests share: the settings that point the client at this machine, one UI thread
+    /// with the program's forms on it, the stand-in account server, and the answers to the dialogs
+    /// that the forms open.
+    /// </summary>
+    static class Harness
+    {
+        public static readonly string Top;
+        public const string ServerIps = "127.0.0.1,127.0.0.2";
+        static readonly List<string> messages = new List<string>();
+        static DialogResult continueCancelAnswer = DialogResult.Cancel;
+
+        static Harness()
+        {
+            Top = Path.GetDirectoryName(new Uri(typeof(Harness).Assembly.CodeBase).LocalPath);
+            while (!Directory.Exists(Path.Combine(Top, "stubs")))
+            {
+                Top = Path.GetDirectoryName(Top);
+            }
+            Environment.SetEnvironmentVariable("ALWAYSHOME_SERVER_IPS", ServerIps);
+            Environment.SetEnvironmentVariable("ALWAYSHOME_HOST", "127.0.0.1");
+            Environment.SetEnvironmentVariable("ALWAYSHOME_BROWSER_LOG", Path.Combine(Path.GetTempPath(), "alwayshome-tests-browser.log"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Top, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            // The client finds WindowsIVN.exe and tapinstall in its working directory.
+            Environment.CurrentDirectory = Path.Combine(Top, "bin");
+            File.Delete(UserDat);
+
+            Ui.Start(AnswerDialogs);
+        }
+
+        public static string UserDat
+        {
+            get { return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/TalvaLin/user.dat"; }
+        }
+
+        public static string BrowserLog
+        {
+            get { return Environment.GetEnvironmentVariable("ALWAYSHOME_BROWSER_LOG"); }
+        }
+
+        public static void OnUi(Action action)
+        {
+            Ui.Invoker.Invoke(action);
+        }
+
+        public static T OnUi<T>(Func<T> function)
+        {
+            return (T)Ui.Invoker.Invoke(function);
+        }
+
+        /// <summary>Calls a private method of the program on the UI thread.</summary>
+        public static object CallPrivate(object target, string method, params object[] args)
+        {
+            MethodInfo info = target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
+            return OnUi(() => info.Invoke(target, args));
+        }
+
+        public static T GetPrivate<T>(object target, string field)
+        {
+            FieldInfo info = target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
+            return OnUi(() => (T)info.GetValue(target));
+        }
+
+        /// <summary>Clicks a control the way the user does, raising its Click event.</summary>
+        public static void Click(object form, string control)
+        {
+            Control target = GetPrivate<Control>(form, control);
+            OnUi(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, new object[] { EventArgs.Empty }));
+        }
+
+        /// <summary>Closes every message box as the user does with OK, keeping its text, and
+        /// answers the Continue/Cancel dialog as the test asked.</summary>
+        static void AnswerDialogs(object sender, EventArgs e)
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (form.GetType().Name == "MessageBoxForm")
+                {
+                    string text = (string)form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    lock (messages)
+                    {
+                        messages.Add(text);
+                    }
+                    form.DialogResult = DialogResult.OK;
+                }
+                else if (form is FormContinueCancel)
+                {
+                    form.DialogResult = continueCancelAnswer;
+                }
+            }
+        }
+
+        public static void AnswerContinueCancel(DialogResult answer)
+        {
+            continueCancelAnswer = answer;
+        }
+
+        /// <summary>Waits up to timeout for a message box whose text contains text.</summary>
+        public static bool WaitForMessage(string text, int timeout = 15000)
+        {
+            return WaitFor(() => TakeMessages().Any(m => m.Contains(text)), timeout);
+        }
+
+        static readonly List<string> seen = new List<string>();
+
+        public static List<string> TakeMessages()
+        {
+            lock (messages)
+            {
+                seen.AddRange(messages);
+                messages.Clear();
+                return seen.ToList();
+            }
+        }
+
+        public static void ForgetMessages()
+        {
+            TakeMessages();
+            seen.Clear();
+        }
+
+        public static bool WaitFor(Func<bool> condition, int timeout = 15000)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < timeout)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        /// <summary>Logs in through the login window as the user does.</summary>
+        public static void LogIn(string email, string password)
+        {
+            OnUi(() =>
+            {
+                GetPrivate<TextBox>(Program.loginForm, "textBoxAccount").Text = email;
+                GetPrivate<TextBox>(Program.loginForm, "textBoxPassword").Text = password;
+            });
+            Click(Program.loginForm, "btnLogin");
+        }
+    }
+
+    /// <summary>
+    /// The UI thread, with the program's forms made on it as Program.Main makes them. It touches
+    /// nothing of Harness while Harness is being initialised.
+    /// </summary>
+    static class Ui
+    {
+        public static Control Invoker;
+
+        public static void Start(EventHandler answerDialogs)
+        {
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread ui = new Thread(() =>
+            {
+                Invoker = new Control();
+                Invoker.CreateControl();
+                System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer();
+                answer.Interval = 100;
+                answer.Tick += answerDialogs;
+                answer.Start();
+                Program.loginForm = new FormLogin();
+                Program.homeForm = new FormHome();
+                // The home window's health thread lives as long as the program; here it must not
+                // keep the test run from ending.
+                ((Thread)typeof(FormHome).GetField("ivn_health", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Program.homeForm)).IsBackground = true;
+                Program.updateForm = new FormUpdate();
+                Program.frontForm = Program.loginForm;
+                ready.Set();
+                Application.Run();
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            ready.WaitOne();
+        }
+    }
+
+    /// <summary>
+    /// The stand-in account server on this machine's loopback addresses, on an accounts file of
+    /// the test's own.
+    /// </summary>
+    sealed class AccountServer : IDisposable
+    {
+        readonly Process process;
+        readonly string accountsFile = Path.GetTempFileName();
+
+        public AccountServer(string accountsJson)
+        {
+            File.WriteAllText(accountsFile, accountsJson);
+            process = new Process();
+            process.StartInfo.FileName = "dotnet";
+            process.StartInfo.Arguments = "\"" + Path.Combine(Harness.Top, "stubs", "server", "bin", "AccountServer.dll") + "\" --accounts \"" + accountsFile + "\" --ips " + Harness.ServerIps;
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.RedirectStandardOutput = true;
+            process.Start();
+            foreach (string ip in Harness.ServerIps.Split(','))
+            {
+                process.StandardOutput.ReadLine();
+            }
+        }
+
+        /// <summary>An accounts file with one account; plan dates are days from now (null: none).</summary>
+        public static string Accounts(string email, int? startDays = null, int? expireDays = null, int maxDevices = 1, string devices = "", string homeProxy = "\"IsFixedEgressNode\": 2, \"EgressNodeId\": \"\", \"IsHomeproxyOnline\": 0", string minVersion = "1.0.0.0")
+        {
+            string plan = startDays == null ? "" : "\"start_time\": \"" + DateTime.UtcNow.AddDays(startDays.Value).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\", \"expire_time\": \"" + DateTime.UtcNow.AddDays(expireDays.Value).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
+            return "{ \"version\": \"2.0.0.0\", \"min_version\": \"" + minVersion + "\", \"url\": \"https://www.talvalin.example/website/download/\", \"accounts\": [ { \"email\": \"" + email + "\", \"password\": \"secret\", " + plan
+                + " \"referral_code\": \"REF-" + email.Split('@')[0] + "\", \"max_devices\": " + maxDevices + ", \"devices\": [" + devices + "], " + homeProxy + " } ] }";
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+            File.Delete(accountsFile);
+        }
+    }
+}
