@@ -82,26 +82,50 @@ namespace AlwaysHome.Tests
             OnUi(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, new object[] { EventArgs.Empty }));
         }
 
-        /// <summary>Closes every message box as the user does with OK, keeping its text, and
-        /// answers the Continue/Cancel dialog as the test asked.</summary>
+        /// <summary>Answers every modal window as the user would: keeps what it shows (a message
+        /// box's text, the text of the other windows' controls), then closes it with OK, or for the
+        /// Continue/Cancel dialog with the answer the test chose.</summary>
         static void AnswerDialogs(object sender, EventArgs e)
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
-                if (form.GetType().Name == "MessageBoxForm")
+                if (!form.Modal || !form.Visible)
                 {
-                    string text = (string)form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                    lock (messages)
-                    {
-                        messages.Add(text);
-                    }
-                    form.DialogResult = DialogResult.OK;
+                    continue;
                 }
-                else if (form is FormContinueCancel)
+                FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                lock (messages)
                 {
-                    form.DialogResult = continueCancelAnswer;
+                    messages.Add(text != null ? (string)text.GetValue(form) : form.GetType().Name + ": " + Texts(form));
                 }
+                form.DialogResult = form is FormContinueCancel ? continueCancelAnswer : DialogResult.OK;
             }
+        }
+
+        static string Texts(Control control)
+        {
+            return string.Join(" ", control.Controls.Cast<Control>().Select(c => c.Text + " " + Texts(c)));
+        }
+
+        /// <summary>Puts the client back where a user finds it: no tunnel, nothing shown, logged out.</summary>
+        public static void Reset()
+        {
+            if (Program.homeForm.IsIVNRunning)
+            {
+                OnUi(() => Program.homeForm.StopIVN());
+            }
+            OnUi(() =>
+            {
+                Program.loginForm.setIsLogin(false);
+                // A forced update leaves the login window waiting until the program is restarted.
+                Program.loginForm.Cursor = Cursors.Default;
+                Program.homeForm.Cursor = Cursors.Default;
+                Program.homeForm.Hide();
+                Program.loginForm.Show();
+                Program.frontForm = Program.loginForm;
+            });
+            ForgetMessages();
+            continueCancelAnswer = DialogResult.Cancel;
         }
 
         public static void AnswerContinueCancel(DialogResult answer)
