@@ -6,7 +6,7 @@ set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 cd "$top"
 
-packages="mono-devel libmono-system-windows-forms4.0-cil fonts-crosextra-caladea xvfb xauth xdotool trayer imagemagick iproute2 gcc pkg-config"
+packages="mono-devel libmono-system-windows-forms4.0-cil xvfb xauth xdotool trayer imagemagick iproute2 gcc pkg-config"
 if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
@@ -31,6 +31,10 @@ cat > "$HOME/.mono/config" <<CONFIG
   <dllmap dll="i:libivn.dll" target="$top/stubs/libivn/libivn.so"/>
 </configuration>
 CONFIG
+
+# The client's launcher: Mono itself under the program's name, so that the running client is a
+# process named AlwaysHome, as AlwaysHome.exe is on Windows (Program.Main looks for it by name).
+cp "$(readlink -f "$(command -v mono)")" bin/AlwaysHome
 
 # Under Mono the System folders are "", so checkCRuntime looks for \api-ms-win-crt-runtime-l1-1-0.dll.
 cp "$winapi" /api-ms-win-crt-runtime-l1-1-0.dll

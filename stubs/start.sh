@@ -13,4 +13,4 @@ dotnet "$top/stubs/server/bin/AccountServer.dll" --ips "$ALWAYSHOME_SERVER_IPS" 
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 sleep 2
-cd "$top/bin" && mono AlwaysHome.exe
+cd "$top/bin" && ./AlwaysHome AlwaysHome.exe

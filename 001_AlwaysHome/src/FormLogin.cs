@@ -167,9 +167,11 @@ namespace AlwaysHome
 				{
 					jsonWriter.WritePropertyName("isSave");
 					jsonWriter.WriteValue("1");
-					jsonWriter.WritePropertyName("password");
-					jsonWriter.WriteValue(AppConstant.password);
 				}
+				// A restored session hands the password to the helper's start line, so it is kept
+				// while logged in; ClearLoginInfo drops it at logout unless it is remembered.
+				jsonWriter.WritePropertyName("password");
+				jsonWriter.WriteValue(AppConstant.password);
 				jsonWriter.WritePropertyName("cookie");
 				jsonWriter.WriteValue(AppConstant.COOKIE);
 				jsonWriter.WritePropertyName("csrftoken");

@@ -32,8 +32,11 @@ namespace AlwaysHome.Tests
                 // A restart reads the session back from user.dat and opens the home window at once.
                 string cookie = AppConstant.COOKIE;
                 AppConstant.COOKIE = "";
+                AppConstant.password = "";
                 Harness.OnUi(() => new FormLogin().Dispose());
                 Assert.Equal(cookie, AppConstant.COOKIE);
+                // The helper's start line needs the password after such a restart too.
+                Assert.Equal("secret", AppConstant.password);
                 Assert.True(File.ReadAllText(Harness.UserDat).Length > 0);
             }
         }
