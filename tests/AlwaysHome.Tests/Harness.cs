@@ -33,7 +33,6 @@ namespace AlwaysHome.Tests
             }
             Environment.SetEnvironmentVariable("ALWAYSHOME_SERVER_IPS", ServerIps);
             Environment.SetEnvironmentVariable("ALWAYSHOME_HOST", "127.0.0.1");
-            Environment.SetEnvironmentVariable("ALWAYSHOME_BROWSER_LOG", Path.Combine(Path.GetTempPath(), "alwayshome-tests-browser.log"));
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Top, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             // The client finds WindowsIVN.exe and tapinstall in its working directory.
             Environment.CurrentDirectory = Path.Combine(Top, "bin");
@@ -45,11 +44,6 @@ namespace AlwaysHome.Tests
         public static string UserDat
         {
             get { return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/TalvaLin/user.dat"; }
-        }
-
-        public static string BrowserLog
-        {
-            get { return Environment.GetEnvironmentVariable("ALWAYSHOME_BROWSER_LOG"); }
         }
 
         public static void OnUi(Action action)

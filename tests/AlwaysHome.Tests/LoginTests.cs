@@ -104,7 +104,7 @@ namespace AlwaysHome.Tests
         }
 
         [Fact]
-        public void ReferralCodeAndPlanLabelsComeFromCustomerInfoAndRefreshEverySixSeconds()
+        public void ReferralCodeBuyPlanAndPlanLabelsFollowCustomerInfoAndRefreshEverySixSeconds()
         {
             using (new AccountServer(AccountServer.Accounts("share@example.com", -1, 10)))
             {
@@ -112,6 +112,8 @@ namespace AlwaysHome.Tests
                 Assert.NotNull(Program.homeForm.getCustomerInfo().Result);
                 Harness.CallPrivate(Program.homeForm, "lblShare_LinkClicked", null, null);
                 Assert.Contains(Harness.TakeMessages(), m => m.StartsWith("FormReferral: ") && m.Contains("REF-share"));
+                Harness.CallPrivate(Program.homeForm, "lblPurchase_LinkClicked", null, null);
+                Assert.Contains(Harness.TakeMessages(), m => m.StartsWith("FormBuyPlan: ") && m.Contains("Open the purchase page"));
 
                 AppConstant.expireTime = DateTime.Now.AddDays(40.5);
                 Assert.True(Harness.WaitFor(() => PlanLabel() == "Plan balance: 41 days", 8000));
