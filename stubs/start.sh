@@ -8,6 +8,7 @@ export ALWAYSHOME_SERVER_IPS=${ALWAYSHOME_SERVER_IPS:-127.0.0.1,127.0.0.2}
 export ALWAYSHOME_HOST=${ALWAYSHOME_HOST:-127.0.0.1}
 export MONO_IOMAP=all
 export PATH="$top/stubs/bin:$PATH"
+export LD_PRELOAD="$top/stubs/shell/libshell.so"
 
 dotnet "$top/stubs/server/bin/AccountServer.dll" --ips "$ALWAYSHOME_SERVER_IPS" "$@" &
 server=$!

@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
@@ -61,18 +60,17 @@ namespace AlwaysHome.Tests
             {
                 Harness.LogIn("vc@example.com", "secret");
                 Environment.SetEnvironmentVariable("ALWAYSHOME_MSI_PRODUCTS", "Microsoft Visual C++ 2015 x86 Minimum Runtime - 14.0.24215");
+                Harness.TakeBrowsedUrls();
                 try
                 {
                     ClickConnect();
-                }
-                catch (Exception e) when (e.GetBaseException() is Win32Exception)
-                {
-                    // Mono 6.8 cannot open a URL (Process.Start(url)); the message came first.
                 }
                 finally
                 {
                     Environment.SetEnvironmentVariable("ALWAYSHOME_MSI_PRODUCTS", null);
                 }
+                Assert.True(Harness.WaitFor(() => File.Exists(Harness.BrowserLog)));
+                Assert.Equal(new[] { "https://www.microsoft.com/en-us/download/details.aspx?id=48145" }, Harness.TakeBrowsedUrls());
                 Assert.Contains("Please install VC 2015 Runtime package(x64).", Harness.TakeMessages());
                 Assert.False(Harness.GetPrivate<bool>(Program.homeForm, "isStarting"));
             }

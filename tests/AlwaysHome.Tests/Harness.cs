@@ -33,12 +33,23 @@ namespace AlwaysHome.Tests
             }
             Environment.SetEnvironmentVariable("ALWAYSHOME_SERVER_IPS", ServerIps);
             Environment.SetEnvironmentVariable("ALWAYSHOME_HOST", "127.0.0.1");
+            Environment.SetEnvironmentVariable("ALWAYSHOME_BROWSER_LOG", BrowserLog);
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Top, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             // The client finds WindowsIVN.exe and tapinstall in its working directory.
             Environment.CurrentDirectory = Path.Combine(Top, "bin");
             File.Delete(UserDat);
 
             Ui.Start(AnswerDialogs);
+        }
+
+        public static readonly string BrowserLog = Path.Combine(Path.GetTempPath(), "alwayshome-tests-browser.log");
+
+        /// <summary>The URLs that reached the browser stand-in since the last call.</summary>
+        public static string[] TakeBrowsedUrls()
+        {
+            string[] urls = File.Exists(BrowserLog) ? File.ReadAllLines(BrowserLog) : new string[0];
+            File.Delete(BrowserLog);
+            return urls;
         }
 
         public static string UserDat

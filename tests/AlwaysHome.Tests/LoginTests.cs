@@ -119,5 +119,15 @@ namespace AlwaysHome.Tests
                 Assert.True(Harness.WaitFor(() => PlanLabel() == "Plan balance: 41 days", 8000));
             }
         }
+
+        [Fact]
+        public void SignUpAndResetPasswordLinksOpenTheirPagesInTheBrowser()
+        {
+            Harness.TakeBrowsedUrls();
+            Harness.CallPrivate(Program.loginForm, "lblSignup_LinkClicked", null, null);
+            Harness.CallPrivate(Program.loginForm, "lblResetPassword_LinkClicked", null, null);
+            Assert.True(Harness.WaitFor(() => File.Exists(Harness.BrowserLog) && File.ReadAllLines(Harness.BrowserLog).Length == 2));
+            Assert.Equal(new[] { "https://www.talvalin.example/website/register/", "https://www.talvalin.example/website/password-reset/" }, Harness.TakeBrowsedUrls());
+        }
     }
 }
