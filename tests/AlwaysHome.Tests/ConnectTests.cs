@@ -71,7 +71,7 @@ namespace AlwaysHome.Tests
                 }
                 Assert.True(Harness.WaitFor(() => File.Exists(Harness.BrowserLog)));
                 Assert.Equal(new[] { "https://www.microsoft.com/en-us/download/details.aspx?id=48145" }, Harness.TakeBrowsedUrls());
-                Assert.Contains("Please install VC 2015 Runtime package(x64).", Harness.TakeMessages());
+                Assert.Contains("Please install VC 2015 Runtime package(x64).", Harness.Messages());
                 Assert.False(Harness.GetPrivate<bool>(Program.homeForm, "isStarting"));
             }
         }
@@ -87,8 +87,9 @@ namespace AlwaysHome.Tests
             {
                 ClickConnect();
                 Assert.True(Harness.WaitForMessage("User session timeout, please login again"));
-                Assert.False(Program.loginForm.getIsLogin());
-                Assert.True(Harness.OnUi(() => Program.loginForm.Visible && !Program.homeForm.Visible));
+                // The logout runs once the message box is closed.
+                Assert.True(Harness.WaitFor(() => !Program.loginForm.getIsLogin()));
+                Assert.True(Harness.WaitFor(() => Harness.OnUi(() => Program.loginForm.Visible && !Program.homeForm.Visible)));
             }
         }
 

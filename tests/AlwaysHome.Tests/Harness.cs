@@ -141,25 +141,24 @@ namespace AlwaysHome.Tests
         /// <summary>Waits up to timeout for a message box whose text contains text.</summary>
         public static bool WaitForMessage(string text, int timeout = 15000)
         {
-            return WaitFor(() => TakeMessages().Any(m => m.Contains(text)), timeout);
+            return WaitFor(() => Messages().Any(m => m.Contains(text)), timeout);
         }
 
-        static readonly List<string> seen = new List<string>();
-
-        public static List<string> TakeMessages()
+        /// <summary>What the dialogs showed since the last ForgetMessages.</summary>
+        public static List<string> Messages()
         {
             lock (messages)
             {
-                seen.AddRange(messages);
-                messages.Clear();
-                return seen.ToList();
+                return messages.ToList();
             }
         }
 
         public static void ForgetMessages()
         {
-            TakeMessages();
-            seen.Clear();
+            lock (messages)
+            {
+                messages.Clear();
+            }
         }
 
         public static bool WaitFor(Func<bool> condition, int timeout = 15000)

@@ -24,7 +24,7 @@ namespace AlwaysHome.Tests
             using (new AccountServer(AccountServer.Accounts("plan@example.com", -10, 30)))
             {
                 Harness.LogIn("plan@example.com", "secret");
-                Assert.True(Program.loginForm.getIsLogin(), string.Join("|", Harness.TakeMessages()));
+                Assert.True(Program.loginForm.getIsLogin(), string.Join("|", Harness.Messages()));
                 Assert.True(Harness.OnUi(() => Program.homeForm.Visible && !Program.loginForm.Visible));
                 Assert.Equal("Plan balance: 30 days", PlanLabel());
                 Assert.StartsWith("End: ", Harness.OnUi(() => Harness.GetPrivate<Label>(Program.homeForm, "lblEnd").Text));
@@ -58,7 +58,7 @@ namespace AlwaysHome.Tests
                 "Please input your password.",
                 "Can not connect to service. Please check your network and try again. If this problem persist, please contact support@talvalin.example",
                 "Email or Password incorrect",
-            }, Harness.TakeMessages());
+            }, Harness.Messages());
             Assert.False(Program.loginForm.getIsLogin());
         }
 
@@ -98,7 +98,7 @@ namespace AlwaysHome.Tests
                 Assert.False(Harness.OnUi(() => Program.updateForm.Visible || Program.updateForm.IsDisposed));
 
                 Harness.LogIn("update@example.com", "secret");
-                Assert.Contains(Harness.TakeMessages(), m => m.StartsWith("FormUpdate: "));
+                Assert.Contains(Harness.Messages(), m => m.StartsWith("FormUpdate: "));
                 Assert.False(Program.loginForm.getIsLogin());
             }
         }
@@ -111,9 +111,9 @@ namespace AlwaysHome.Tests
                 Harness.LogIn("share@example.com", "secret");
                 Assert.NotNull(Program.homeForm.getCustomerInfo().Result);
                 Harness.CallPrivate(Program.homeForm, "lblShare_LinkClicked", null, null);
-                Assert.Contains(Harness.TakeMessages(), m => m.StartsWith("FormReferral: ") && m.Contains("REF-share"));
+                Assert.Contains(Harness.Messages(), m => m.StartsWith("FormReferral: ") && m.Contains("REF-share"));
                 Harness.CallPrivate(Program.homeForm, "lblPurchase_LinkClicked", null, null);
-                Assert.Contains(Harness.TakeMessages(), m => m.StartsWith("FormBuyPlan: ") && m.Contains("Open the purchase page"));
+                Assert.Contains(Harness.Messages(), m => m.StartsWith("FormBuyPlan: ") && m.Contains("Open the purchase page"));
 
                 AppConstant.expireTime = DateTime.Now.AddDays(40.5);
                 Assert.True(Harness.WaitFor(() => PlanLabel() == "Plan balance: 41 days", 8000));
@@ -125,6 +125,8 @@ namespace AlwaysHome.Tests
         {
             Harness.TakeBrowsedUrls();
             Harness.CallPrivate(Program.loginForm, "lblSignup_LinkClicked", null, null);
+            // Each link starts its own browser; one at a time keeps their order in the log.
+            Assert.True(Harness.WaitFor(() => File.Exists(Harness.BrowserLog) && File.ReadAllLines(Harness.BrowserLog).Length == 1));
             Harness.CallPrivate(Program.loginForm, "lblResetPassword_LinkClicked", null, null);
             Assert.True(Harness.WaitFor(() => File.Exists(Harness.BrowserLog) && File.ReadAllLines(Harness.BrowserLog).Length == 2));
             Assert.Equal(new[] { "https://www.talvalin.example/website/register/", "https://www.talvalin.example/website/password-reset/" }, Harness.TakeBrowsedUrls());

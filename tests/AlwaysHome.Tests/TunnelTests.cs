@@ -38,7 +38,7 @@ namespace AlwaysHome.Tests
         static void Connect()
         {
             Harness.Click(Program.homeForm, "panel1");
-            Assert.True(Harness.WaitFor(() => Program.homeForm.IsIVNRunning, 30000), string.Join("|", Harness.TakeMessages()));
+            Assert.True(Harness.WaitFor(() => Program.homeForm.IsIVNRunning, 30000), string.Join("|", Harness.Messages()));
         }
 
         [Fact]
@@ -98,7 +98,7 @@ namespace AlwaysHome.Tests
             Connect();
             Assert.True(Harness.WaitFor(() => Manager.ReadIVNLog().Contains("Out: windows ivn run")));
             Harness.CallPrivate(Program.homeForm, "FormHome_KeyDown", null, new KeyEventArgs(Keys.L | Keys.Control));
-            Assert.Contains(Harness.TakeMessages(), m => m.StartsWith("FormIVNLog: ") && m.Contains("Out: host_ips: 127.0.0.") && m.Contains("Out: windows ivn run"));
+            Assert.Contains(Harness.Messages(), m => m.StartsWith("FormIVNLog: ") && m.Contains("Out: host_ips: 127.0.0.") && m.Contains("Out: windows ivn run"));
 
             FormIVNLog log = Harness.OnUi(() => new FormIVNLog());
             Harness.OnUi(() => { log.SetText(Manager.ReadIVNLog()); log.Show(); });
