@@ -6,7 +6,7 @@ set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 cd "$top"
 
-packages="mono-devel libmono-system-windows-forms4.0-cil xvfb xauth xdotool trayer imagemagick iproute2 gcc pkg-config"
+packages="mono-devel libmono-system-windows-forms4.0-cil xvfb xauth xdotool trayer iproute2 gcc pkg-config"
 if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null

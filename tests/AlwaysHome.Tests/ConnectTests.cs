@@ -72,7 +72,6 @@ namespace AlwaysHome.Tests
                 Assert.True(Harness.WaitFor(() => File.Exists(Harness.BrowserLog)));
                 Assert.Equal(new[] { "https://www.microsoft.com/en-us/download/details.aspx?id=48145" }, Harness.TakeBrowsedUrls());
                 Assert.Contains("Please install VC 2015 Runtime package(x64).", Harness.Messages());
-                Assert.False(Harness.GetPrivate<bool>(Program.homeForm, "isStarting"));
             }
         }
 

@@ -31,6 +31,9 @@ namespace AlwaysHome.Tests
             {
                 Top = Path.GetDirectoryName(Top);
             }
+            // The client's data folder (LocalApplicationData, XDG_DATA_HOME under Mono) is the
+            // tests' own, so that the user's stored session is left as it is.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "alwayshome-tests-data"));
             Environment.SetEnvironmentVariable("ALWAYSHOME_SERVER_IPS", ServerIps);
             Environment.SetEnvironmentVariable("ALWAYSHOME_HOST", "127.0.0.1");
             Environment.SetEnvironmentVariable("ALWAYSHOME_BROWSER_LOG", BrowserLog);

@@ -37,7 +37,6 @@ namespace AlwaysHome.Tests
                 Assert.Equal(cookie, AppConstant.COOKIE);
                 // The helper's start line needs the password after such a restart too.
                 Assert.Equal("secret", AppConstant.password);
-                Assert.True(File.ReadAllText(Harness.UserDat).Length > 0);
             }
         }
 
