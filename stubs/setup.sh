@@ -1,12 +1,13 @@
 #!/usr/bin/env bash
 # Makes this Debian machine ready to build, run and test both programs under Mono: installs the
 # packages, builds the programs and the stand-ins, maps the Windows DLL names to the native
-# stand-ins in Mono's per-user config, and puts the stand-in C runtime where checkCRuntime looks.
+# stand-ins in Mono's per-user config, puts the stand-in C runtime where checkCRuntime looks, and
+# makes the stand-in server's certificate and has Mono trust it for this user.
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 cd "$top"
 
-packages="mono-devel libmono-system-windows-forms4.0-cil xvfb xauth xdotool trayer iproute2 gcc pkg-config"
+packages="mono-devel libmono-system-windows-forms4.0-cil xvfb xauth xdotool trayer iproute2 gcc pkg-config openssl ca-certificates-mono python3-xlib"
 if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
@@ -39,3 +40,12 @@ cp "$(readlink -f "$(command -v mono)")" bin/AlwaysHome
 
 # Under Mono the System folders are "", so checkCRuntime looks for \api-ms-win-crt-runtime-l1-1-0.dll.
 cp "$winapi" /api-ms-win-crt-runtime-l1-1-0.dll
+
+# The server's certificate, for the host name the client checks ("AlwaysHome"), made once.
+cert="$top/stubs/server/bin/AlwaysHome"
+if [ ! -f "$cert.pfx" ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=AlwaysHome -addext subjectAltName=DNS:AlwaysHome \
+        -keyout "$cert.key" -out "$cert.crt" 2>/dev/null
+    openssl pkcs12 -export -passout pass: -inkey "$cert.key" -in "$cert.crt" -out "$cert.pfx"
+fi
+cert-sync --quiet --user "$cert.crt"

@@ -10,7 +10,7 @@ export MONO_IOMAP=all
 export PATH="$top/stubs/bin:$PATH"
 export LD_PRELOAD="$top/stubs/shell/libshell.so"
 
-dotnet "$top/stubs/server/bin/AccountServer.dll" --ips "$ALWAYSHOME_SERVER_IPS" &
+dotnet "$top/stubs/server/bin/AccountServer.dll" --ips "$ALWAYSHOME_SERVER_IPS" --certificate "$top/stubs/server/bin/AlwaysHome.pfx" &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 sleep 2

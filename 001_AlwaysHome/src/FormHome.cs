@@ -64,6 +64,7 @@ namespace AlwaysHome
             SystemEvents.PowerModeChanged += OnPowerModeChange;
             NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(AvailabilityChanged);
             ivn_health = new Thread(ts);
+            ivn_health.IsBackground = true;
             ivn_health.Start(this);
         }
 
@@ -447,7 +448,8 @@ namespace AlwaysHome
             ivnManager.StartIVN();
 
             bool startSuccess = false;
-            // Same 70 s wait as StartIVN; if the new manager does not start, it is stopped.
+            // Same 70 s wait as StartIVN; if the new manager does not start, the tunnel is stopped
+            // as a disconnect stops it.
             await Task.Run(() =>
             {
                 for (int i = 0; i < 700; i++)
@@ -466,7 +468,7 @@ namespace AlwaysHome
             });
             if (!startSuccess)
             {
-                ivnManager.StopIVN(true);
+                StopIVN();
             }
 
 
@@ -592,7 +594,7 @@ namespace AlwaysHome
             }
             if (device == null)
             {//TAP-Windows Adapter V9 not found
-                string curpath = System.Environment.CurrentDirectory;
+                string curpath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
                 if (sysIs64Bit)
                 {
                     Utils.RunCmdWithoutResult(curpath + "\\tapinstall\\amd64\\tapinstall.exe", "remove \"" + curpath + "\\driver\\amd64\\OemWin2k.inf\" tap0901");

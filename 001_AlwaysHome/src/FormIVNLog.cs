@@ -27,7 +27,10 @@ namespace AlwaysHome
 
 		private void btnIVNLogCopy_Click(object sender, EventArgs e)
 		{
-			Clipboard.SetText(rtbIVNLog.Text);
+			if (rtbIVNLog.Text.Length > 0)
+			{
+				Clipboard.SetText(rtbIVNLog.Text);
+			}
 		}
 
 		public void SetText(string txt)

@@ -150,7 +150,7 @@ namespace AlwaysHome
 
 		public static bool IsEmail(string str_Email)
 		{
-			return Regex.IsMatch(str_Email, ".+@.+\\.[a-z]+");
+			return Regex.IsMatch(str_Email, ".+@.+\\.[a-z]+", RegexOptions.IgnoreCase);
 		}
 
 		public void SaveConstant()
@@ -203,6 +203,8 @@ namespace AlwaysHome
 					NativeWindow nativeWindow = new NativeWindow();
 					nativeWindow.AssignHandle(base.Handle);
 					Program.updateForm.ShowDialog();
+					nativeWindow.ReleaseHandle();
+					base.Cursor = Cursors.Default;
 				}
 				else
 				{
@@ -267,6 +269,7 @@ namespace AlwaysHome
 					jsonWriter.WritePropertyName("current_ip");
 					jsonWriter.WriteValue(AppConstant.current_use_server_ip);
 				}
+				jsonWriter.WriteEndObject();
 				FileStream stream = new FileStream(loginPath + "\\user.dat", FileMode.Truncate, FileAccess.Write);
 				StreamWriter streamWriter = new StreamWriter(stream);
 				streamWriter.Write(Utils.EncryptDES(stringBuilder.ToString(), "readywok"));

@@ -61,9 +61,8 @@ namespace AlwaysHome
         
         private void StartIVNProcess()
         {
-            // Resolved against the current working directory, not the executable's folder, so the
-            // helper is found only when the app is started from its own directory.
-            string ivnPath = System.IO.Directory.GetCurrentDirectory() + "\\WindowsIVN.exe";
+            // The helper ships beside the executable, whatever the working directory.
+            string ivnPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WindowsIVN.exe");
             ivnProcess = new Process();
             ivnProcess.StartInfo.FileName = ivnPath;
             ivnProcess.StartInfo.UseShellExecute = false;
@@ -194,12 +193,9 @@ namespace AlwaysHome
 
             try
             {
-                if (pipeServer.IsConnected)
-                    pipeServer.Disconnect();
-                pipeServer.Dispose();
-
                 // Abort is needed because the pipe thread may be blocked in WaitForConnection or
-                // ReadLine and would not otherwise see IsIVNStart turn false.
+                // ReadLine and would not otherwise see IsIVNStart turn false. It comes before the
+                // pipe is disposed, which would make that wait throw on the pipe thread.
                 if (pipeThread.IsAlive)
                 {
                     try
@@ -212,6 +208,9 @@ namespace AlwaysHome
                     }
                 }
 
+                if (pipeServer.IsConnected)
+                    pipeServer.Disconnect();
+                pipeServer.Dispose();
             }
             catch (Exception) { }
         }
@@ -249,8 +248,8 @@ namespace AlwaysHome
                 }
             }
             // Space-separated start line: username, password, product version, peer list, current
-            // server. A space inside any field would shift the fields after it.
-            ivn_sw.WriteLine(AppConstant.username + " " + AppConstant.password + " " + Application.ProductVersion +  " " + peer_ips + " " + AppConstant.current_use_server_ip);
+            // server. The username and password are URI-escaped, so a space in them stays theirs.
+            ivn_sw.WriteLine(Uri.EscapeDataString(AppConstant.username) + " " + Uri.EscapeDataString(AppConstant.password) + " " + Application.ProductVersion +  " " + peer_ips + " " + AppConstant.current_use_server_ip);
             ivn_sw.Flush();
 
             string line = null;

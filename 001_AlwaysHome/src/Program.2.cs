@@ -125,6 +125,7 @@ namespace AlwaysHome
 
             this.GotFocus += TextBoxLabel_GotFocus;
             this.MouseDown += TextBoxLabel_MouseDown;
+            this.MouseMove += TextBoxLabel_MouseMove;
         }
 
         private void TextBoxLabel_GotFocus(object sender, EventArgs e)

@@ -110,7 +110,14 @@ namespace AlwaysHome
                     }
                 }
                 AppConstant.COOKIE = sessid + "; csrftoken=" + AppConstant.CSRFTOKEN;
-                JObject json = JObject.Parse(respPayload);
+                JObject json = null;
+                try
+                {
+                    json = JObject.Parse(respPayload);
+                }
+                catch (JsonReaderException)
+                {
+                }
 
                 if (json != null)
                 {
@@ -377,7 +384,7 @@ namespace AlwaysHome
                 sslStream = new SslStream(tcpClient.GetStream(), false, delegate
                 (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
-                    return true;
+                    return sslPolicyErrors == SslPolicyErrors.None;
                 });
 
                 sslStream.AuthenticateAsClient("AlwaysHome");

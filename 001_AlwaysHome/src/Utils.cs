@@ -164,6 +164,7 @@ namespace AlwaysHome
             try
             {
                 p.Start();
+                p.BeginErrorReadLine();
                 string strRst = p.StandardOutput.ReadToEnd();  //输出流 执行结果
                 p.WaitForExit();
                 return strRst;

@@ -85,7 +85,11 @@ namespace AlwaysHome
             base.OnPaint(pe);
             GraphicsPath gp = new GraphicsPath();
             gp.AddEllipse(0, 0, Width, Height);
+            Region oldRegion = Region;
             Region = new Region(gp);
+            gp.Dispose();
+            if (oldRegion != null)
+                oldRegion.Dispose();
 
             if (mIsStartIcon)
                 DrawStartButton(pe.Graphics);
@@ -164,8 +168,11 @@ namespace AlwaysHome
             Bitmap bitmap = backImage.Clone(cloneRect, PixelFormat.Format32bppArgb);
             using (Graphics g = Graphics.FromImage(bitmap))
             {
-                g.DrawLines(new Pen(Color.FromArgb(150, mPlayColor), 1), points);
-                g.DrawLines(new Pen(Color.FromArgb(200, mPlayColor), 1), points2);
+                using (Pen pen = new Pen(Color.FromArgb(150, mPlayColor), 1), pen2 = new Pen(Color.FromArgb(200, mPlayColor), 1))
+                {
+                    g.DrawLines(pen, points);
+                    g.DrawLines(pen2, points2);
+                }
                 DrawStartButton(g);//绘制开始图标
                 using (Graphics ngraph = CreateGraphics())
                 {

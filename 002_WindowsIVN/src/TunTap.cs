@@ -162,15 +162,15 @@ namespace WindowsIVN
                 return;
             }
             ivn_sr = new StreamReader(pipeClient);
-            // The first line must hold exactly five space-separated fields: user, password,
-            // version, comma-separated host IPs, first host IP. Any other count leaves them all
-            // empty and the password check below ends the process.
+            // The first line must hold exactly five space-separated fields: user, password (both
+            // URI-escaped), version, comma-separated host IPs, first host IP. Any other count
+            // leaves them all empty and the password check below ends the process.
             string[] words = ivn_sr.ReadLine().Split(' ');
             string username = "", userpasswd = "", app_version = "", host_ips = "";
             if (words.Length == 5)
             {
-                username = words[0];
-                userpasswd = words[1];
+                username = Uri.UnescapeDataString(words[0]);
+                userpasswd = Uri.UnescapeDataString(words[1]);
                 app_version = words[2];
                 host_ips = words[3];
                 first_host_ip = words[4];
@@ -275,6 +275,7 @@ namespace WindowsIVN
                 Marshal.WriteInt32(ptrtme, 1);
                 // Function 6 with the value 1 sets the adapter media status to connected.
                 DeviceIoControl(ptrTun, TAP_CONTROL_CODE(6, METHOD_BUFFERED), ptrtme, (UInt32)4, ptrtme, (UInt32)4, out len, (nint)0);
+                Marshal.FreeHGlobal(ptrtme);
 
                 nint ptrip = System.Runtime.InteropServices.Marshal.AllocHGlobal(3 * 4);
                 IPAddress addr_tap_ip = IPAddress.Parse("172.29.143.147");
@@ -289,6 +290,7 @@ namespace WindowsIVN
                 // Function 10 configures the adapter in TUN mode with the local address, network
                 // and mask above.
                 DeviceIoControl(ptrTun, TAP_CONTROL_CODE(10, METHOD_BUFFERED), ptrip, (UInt32)(3 * 4), ptrip, (UInt32)(3 * 4), out len, (nint)0);
+                Marshal.FreeHGlobal(ptrip);
 
                 NetworkInterface iface_new = GetDeviceIface();
                 if (iface_new != null && iface_new.OperationalStatus == OperationalStatus.Up)
@@ -298,9 +300,12 @@ namespace WindowsIVN
                     break;
                 }
                 System.Diagnostics.Debug.WriteLine("tun not connect!");
-                // The handle is closed only on failed attempts; after the fifth failure ptrTun
-                // still holds a closed handle, which the FileStream below is built on.
-                CloseHandle(ptrTun);
+                // The handle of a failed attempt is closed before the next one; the fifth is kept
+                // for the FileStream below.
+                if (i < 4)
+                {
+                    CloseHandle(ptrTun);
+                }
                 Thread.Sleep(200);
             }
 
@@ -545,9 +550,8 @@ namespace WindowsIVN
                 foreach (NetworkInterface n in networkInterfaces)
                 {
                     IPInterfaceProperties properties = n.GetIPProperties();
-                    // GetIPv4Properties can throw for adapters without IPv4, which the catch turns
-                    // into an empty result.
-                    if (properties.GetIPv4Properties().Index == firstGroup.First() && properties.DnsAddresses.Count > 0)
+                    // Adapters without IPv4 are passed over, since GetIPv4Properties throws for them.
+                    if (n.Supports(NetworkInterfaceComponent.IPv4) && properties.GetIPv4Properties().Index == firstGroup.First() && properties.DnsAddresses.Count > 0)
                     {
                         string dns_info = "";
                         for (int i = 0; i < properties.DnsAddresses.Count; i++)

@@ -1,8 +1,9 @@
 // Stand-in for the account web service behind AppConstant.server_ips / AppConstant.host.
-// It serves HTTPS on port 443 of the loopback addresses it is given, with a self-signed certificate
+// It serves HTTPS on port 443 of the loopback addresses it is given, with the certificate it is given
+// (stubs/setup.sh makes one for "AlwaysHome" that Mono trusts), else with an untrusted self-signed one
 // made at start, and answers /login/, /logout/, /customer-info/ and /windows-version-info/ from a
 // JSON file of accounts. Sessions live in memory: restarting the server ends them.
-//   AccountServer [--accounts FILE] [--ips 127.0.0.1,127.0.0.2]
+//   AccountServer [--accounts FILE] [--ips 127.0.0.1,127.0.0.2] [--certificate FILE.pfx]
 // --ips defaults to ALWAYSHOME_SERVER_IPS, then 127.0.0.1; --accounts to accounts.json beside it.
 using System.Net;
 using System.Net.Security;
@@ -28,13 +29,15 @@ static class Program
     {
         string accountsPath = Path.Combine(AppContext.BaseDirectory, "accounts.json");
         string ips = Environment.GetEnvironmentVariable("ALWAYSHOME_SERVER_IPS") ?? "127.0.0.1";
+        string certificatePath = null;
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
             if (args[i] == "--accounts") accountsPath = args[i + 1];
             else if (args[i] == "--ips") ips = args[i + 1];
+            else if (args[i] == "--certificate") certificatePath = args[i + 1];
         }
         data = JsonNode.Parse(File.ReadAllText(accountsPath)).AsObject();
-        certificate = MakeCertificate();
+        certificate = certificatePath != null ? X509CertificateLoader.LoadPkcs12FromFile(certificatePath, null) : MakeCertificate();
 
         List<Task> listeners = new List<Task>();
         foreach (string ip in ips.Split(','))

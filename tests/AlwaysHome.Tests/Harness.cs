@@ -38,8 +38,9 @@ namespace AlwaysHome.Tests
             Environment.SetEnvironmentVariable("ALWAYSHOME_HOST", "127.0.0.1");
             Environment.SetEnvironmentVariable("ALWAYSHOME_BROWSER_LOG", BrowserLog);
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Top, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
-            // The client finds WindowsIVN.exe and tapinstall in its working directory.
-            Environment.CurrentDirectory = Path.Combine(Top, "bin");
+            // The working directory is not the client's folder, where it finds WindowsIVN.exe and
+            // tapinstall; the service stand-in looks for ivn-command there.
+            Environment.CurrentDirectory = Path.GetTempPath();
             File.Delete(UserDat);
 
             Ui.Start(AnswerDialogs);
@@ -125,8 +126,6 @@ namespace AlwaysHome.Tests
             OnUi(() =>
             {
                 Program.loginForm.setIsLogin(false);
-                // A forced update leaves the login window waiting until the program is restarted.
-                Program.loginForm.Cursor = Cursors.Default;
                 Program.homeForm.Cursor = Cursors.Default;
                 Program.homeForm.Hide();
                 Program.loginForm.Show();
@@ -211,9 +210,6 @@ namespace AlwaysHome.Tests
                 answer.Start();
                 Program.loginForm = new FormLogin();
                 Program.homeForm = new FormHome();
-                // The home window's health thread lives as long as the program; here it must not
-                // keep the test run from ending.
-                ((Thread)typeof(FormHome).GetField("ivn_health", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Program.homeForm)).IsBackground = true;
                 Program.updateForm = new FormUpdate();
                 Program.frontForm = Program.loginForm;
                 ready.Set();
@@ -228,19 +224,21 @@ namespace AlwaysHome.Tests
 
     /// <summary>
     /// The stand-in account server on this machine's loopback addresses, on an accounts file of
-    /// the test's own.
+    /// the test's own, with the certificate that the client trusts, or if not trusted, with one
+    /// that it must refuse.
     /// </summary>
     sealed class AccountServer : IDisposable
     {
         readonly Process process;
         readonly string accountsFile = Path.GetTempFileName();
 
-        public AccountServer(string accountsJson)
+        public AccountServer(string accountsJson, bool trusted = true)
         {
             File.WriteAllText(accountsFile, accountsJson);
             process = new Process();
             process.StartInfo.FileName = "dotnet";
-            process.StartInfo.Arguments = "\"" + Path.Combine(Harness.Top, "stubs", "server", "bin", "AccountServer.dll") + "\" --accounts \"" + accountsFile + "\" --ips " + Harness.ServerIps;
+            process.StartInfo.Arguments = "\"" + Path.Combine(Harness.Top, "stubs", "server", "bin", "AccountServer.dll") + "\" --accounts \"" + accountsFile + "\" --ips " + Harness.ServerIps
+                + (trusted ? " --certificate \"" + Path.Combine(Harness.Top, "stubs", "server", "bin", "AlwaysHome.pfx") + "\"" : "");
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
@@ -251,10 +249,10 @@ namespace AlwaysHome.Tests
         }
 
         /// <summary>An accounts file with one account; plan dates are days from now (null: none).</summary>
-        public static string Accounts(string email, int? startDays = null, int? expireDays = null, int maxDevices = 1, string devices = "", string homeProxy = "\"IsFixedEgressNode\": 2, \"EgressNodeId\": \"\", \"IsHomeproxyOnline\": 0", string minVersion = "1.0.0.0")
+        public static string Accounts(string email, int? startDays = null, int? expireDays = null, int maxDevices = 1, string devices = "", string homeProxy = "\"IsFixedEgressNode\": 2, \"EgressNodeId\": \"\", \"IsHomeproxyOnline\": 0", string minVersion = "1.0.0.0", string password = "secret")
         {
             string plan = startDays == null ? "" : "\"start_time\": \"" + DateTime.UtcNow.AddDays(startDays.Value).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\", \"expire_time\": \"" + DateTime.UtcNow.AddDays(expireDays.Value).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
-            return "{ \"version\": \"2.0.0.0\", \"min_version\": \"" + minVersion + "\", \"url\": \"https://www.talvalin.example/website/download/\", \"accounts\": [ { \"email\": \"" + email + "\", \"password\": \"secret\", " + plan
+            return "{ \"version\": \"2.0.0.0\", \"min_version\": \"" + minVersion + "\", \"url\": \"https://www.talvalin.example/website/download/\", \"accounts\": [ { \"email\": \"" + email + "\", \"password\": \"" + password + "\", " + plan
                 + " \"referral_code\": \"REF-" + email.Split('@')[0] + "\", \"max_devices\": " + maxDevices + ", \"devices\": [" + devices + "], " + homeProxy + " } ] }";
         }
 

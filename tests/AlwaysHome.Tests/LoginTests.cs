@@ -46,6 +46,11 @@ namespace AlwaysHome.Tests
             Harness.LogIn("not-an-email", "secret");
             Harness.LogIn("someone@example.com", "");
             Harness.LogIn("someone@example.com", "secret");
+            // A server whose certificate the client does not trust is no service either.
+            using (new AccountServer(AccountServer.Accounts("someone@example.com"), false))
+            {
+                Harness.LogIn("someone@example.com", "secret");
+            }
             using (new AccountServer(AccountServer.Accounts("someone@example.com")))
             {
                 Harness.LogIn("someone@example.com", "wrong");
@@ -55,6 +60,7 @@ namespace AlwaysHome.Tests
             {
                 "Incorrect email address, please double check.",
                 "Please input your password.",
+                "Can not connect to service. Please check your network and try again. If this problem persist, please contact support@talvalin.example",
                 "Can not connect to service. Please check your network and try again. If this problem persist, please contact support@talvalin.example",
                 "Email or Password incorrect",
             }, Harness.Messages());

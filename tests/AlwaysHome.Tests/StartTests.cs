@@ -35,6 +35,13 @@ namespace AlwaysHome.Tests
             return output.Trim();
         }
 
+        /// <summary>Asks a window to close, as a window manager does when the user closes it.</summary>
+        static void CloseWindow(string window)
+        {
+            Start("/usr/bin/python3", "-c \"import sys; from Xlib import X, display, protocol; d = display.Display(); w = d.create_resource_object('window', int(sys.argv[1])); a = d.intern_atom; "
+                + "w.send_event(protocol.event.ClientMessage(window=w, client_type=a('WM_PROTOCOLS'), data=(32, [a('WM_DELETE_WINDOW'), X.CurrentTime, 0, 0, 0]))); d.flush()\" " + window).WaitForExit();
+        }
+
         static Process[] Helpers()
         {
             return Process.GetProcesses().Where(p => File.Exists("/proc/" + p.Id + "/cmdline") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains("WindowsIVN.exe")).ToArray();
@@ -47,20 +54,27 @@ namespace AlwaysHome.Tests
         }
 
         [Fact]
-        public void ASecondStartEndsItselfAndTheFirstStays()
+        public void ASecondStartEndsItselfAndTheFirstStaysUntilItsWindowIsClosed()
         {
             Process first = StartClient();
             try
             {
-                Assert.True(Harness.WaitFor(() => XdoTool("search --onlyvisible --pid " + first.Id + " --name AlwaysHome").Length > 0));
+                string window = "";
+                Assert.True(Harness.WaitFor(() => (window = XdoTool("search --onlyvisible --pid " + first.Id + " --name AlwaysHome")).Length > 0));
                 Process second = StartClient();
                 Assert.True(second.WaitForExit(15000));
                 Assert.False(first.HasExited);
+
+                CloseWindow(window.Split('\n')[0]);
+                Assert.True(first.WaitForExit(15000), "client still running");
             }
             finally
             {
-                first.Kill();
-                first.WaitForExit();
+                if (!first.HasExited)
+                {
+                    first.Kill();
+                    first.WaitForExit();
+                }
             }
         }
 

@@ -15,8 +15,9 @@ namespace AlwaysHome.Tests
         public TunnelTests()
         {
             Harness.Reset();
-            server = new AccountServer(AccountServer.Accounts("tunnel@example.com", -10, 100));
-            Harness.LogIn("tunnel@example.com", "secret");
+            // A password with a space reaches the helper whole.
+            server = new AccountServer(AccountServer.Accounts("tunnel@example.com", -10, 100, password: "open sesame"));
+            Harness.LogIn("tunnel@example.com", "open sesame");
         }
 
         public void Dispose()
@@ -76,7 +77,7 @@ namespace AlwaysHome.Tests
         [Fact]
         public void TheServiceCanTakeTheTunnelOfflineOrRestartItAndADeadHelperIsRestarted()
         {
-            string command = Path.Combine(Harness.Top, "bin", "ivn-command");
+            string command = Path.Combine(Environment.CurrentDirectory, "ivn-command");
             Connect();
             IVNManager first = Manager;
             File.WriteAllText(command, "restart");
@@ -90,6 +91,12 @@ namespace AlwaysHome.Tests
             File.WriteAllText(command, "offline");
             Assert.True(Harness.WaitFor(() => !Program.homeForm.IsIVNRunning));
             Assert.True(Harness.WaitFor(() => Manager.getIVNProcess().HasExited));
+
+            // A restart that cannot bring the tunnel up, here for want of an adapter, stops it.
+            Connect();
+            Process.Start("ip", "link delete TAP-WinAdapter").WaitForExit();
+            Manager.getIVNProcess().Kill();
+            Assert.True(Harness.WaitFor(() => !Program.homeForm.IsIVNRunning, 30000));
         }
 
         [Fact]
@@ -101,7 +108,10 @@ namespace AlwaysHome.Tests
             Assert.Contains(Harness.Messages(), m => m.StartsWith("FormIVNLog: ") && m.Contains("Out: host_ips: 127.0.0.") && m.Contains("Out: windows ivn run"));
 
             FormIVNLog log = Harness.OnUi(() => new FormIVNLog());
-            Harness.OnUi(() => { log.SetText(Manager.ReadIVNLog()); log.Show(); });
+            Harness.OnUi(() => log.Show());
+            // An empty log has nothing to copy.
+            Harness.Click(log, "btnIVNLogCopy");
+            Harness.OnUi(() => log.SetText(Manager.ReadIVNLog()));
             Harness.Click(log, "btnIVNLogCopy");
             Assert.Equal(Manager.ReadIVNLog(), Harness.OnUi(() => Clipboard.GetText()));
             Harness.Click(log, "btnIVNLogClose");
