@@ -41,10 +41,11 @@ cp "$(readlink -f "$(command -v mono)")" bin/AlwaysHome
 # Under Mono the System folders are "", so checkCRuntime looks for \api-ms-win-crt-runtime-l1-1-0.dll.
 cp "$winapi" /api-ms-win-crt-runtime-l1-1-0.dll
 
-# The server's certificate, for the host name the client checks ("AlwaysHome"), made once.
+# The server's certificate, for the host name the client checks ("AlwaysHome"), made once. Its
+# subject is its own, so that Mono does not take another checkout's certificate for its issuer.
 cert="$top/stubs/server/bin/AlwaysHome"
 if [ ! -f "$cert.pfx" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=AlwaysHome -addext subjectAltName=DNS:AlwaysHome \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=AlwaysHome/serialNumber=$(date +%s%N)" -addext subjectAltName=DNS:AlwaysHome \
         -keyout "$cert.key" -out "$cert.crt" 2>/dev/null
     openssl pkcs12 -export -passout pass: -inkey "$cert.key" -in "$cert.crt" -out "$cert.pfx"
 fi
