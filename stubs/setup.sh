@@ -17,7 +17,7 @@ gcc -shared -fPIC -O2 -Wall -o stubs/winapi/libwinapi.so stubs/winapi/winapi.c $
 gcc -shared -fPIC -O2 -Wall -o stubs/libivn/libivn.so stubs/libivn/libivn.c -lpthread
 gcc -shared -fPIC -O2 -Wall -o stubs/shell/libshell.so stubs/shell/shell.c -ldl
 dotnet build stubs/server/server.csproj -o stubs/server/bin -nologo -v:q
-dotnet build 001_AlwaysHome/AlwaysHome.csproj -nologo -v:q
+dotnet build AlwaysHome/AlwaysHome.csproj -nologo -v:q
 
 winapi="$top/stubs/winapi/libwinapi.so"
 mkdir -p "$HOME/.mono"
