@@ -1,14 +1,3 @@
-using Newtonsoft.Json;
-using System;
-using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Management;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Windows.Forms;
-using static System.Net.Mime.MediaTypeNames;
-
 namespace AlwaysHome
 {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
@@ -107,71 +96,4 @@ namespace AlwaysHome
             }
         }
     }
-
-    internal class TextBoxLabel : RichTextBox
-    {
-        [DllImport("user32", EntryPoint = "HideCaret")]
-        static extern bool HideCaret(IntPtr hWnd);
-
-        [DllImport("user32", EntryPoint = "ShowCaret")]
-        static extern bool ShowCaret(IntPtr hWnd);
-
-        public TextBoxLabel()
-        {
-            // 禁止控件接收焦点
-            this.SetStyle(ControlStyles.Selectable, false);
-            // 失去焦点时隐藏选中标记
-            this.HideSelection = true;
-
-            this.GotFocus += TextBoxLabel_GotFocus;
-            this.MouseDown += TextBoxLabel_MouseDown;
-            this.MouseMove += TextBoxLabel_MouseMove;
-        }
-
-        private void TextBoxLabel_GotFocus(object sender, EventArgs e)
-        {
-            HideCaret(((RichTextBox)sender).Handle);
-        }
-
-        private void TextBoxLabel_MouseDown(object sender, MouseEventArgs e)
-        {
-            HideCaret(((RichTextBox)sender).Handle);
-        }
-
-        private void TextBoxLabel_MouseMove(object sender, MouseEventArgs e)
-        {
-            if (((RichTextBox)sender).SelectedText.Length > 0)
-            {
-                ((RichTextBox)sender).SelectionLength = 0;
-            }
-        }
-    }
-
-
-    public class UserConfigurationInfo
-    {
-        public int IsHomeproxyOnline { get; set; } // 是否为会话代理模式
-        public int IsFixedEgressNode { get; set; } // 是否为共享带宽模式 1是 2否
-        public string EgressNodeId { get; set; } // 共享的设备ID
-        public string Username { get; set; } // 家宽节点ID
-        public string DeviceIdentifier { get; set; } // 设备ID
-        public string DeviceName { get; set; } // 设备名称
-        public string DeviceModel { get; set; } // "DeviceModel": "IdeaCentre ideapad 330S-14ARR_81GY016NSC"
-        public string OsVersion { get; set; } // "OsVersion": "Windows 11"
-        public int CurrentDeviceNum { get; set; } // 正在使用共享带宽设备数量
-        public int MaxDeviceNum { get; set; } // 限制同时使用共享设备数量
-        public string PlanStatus { get; set; } // "PlanStatus": "failed" -> 服务已停用 "false" -> 服务已关闭
-        public string ServiceInUse { get; set; } // "ServiceInUse": 1 服务已开启且本机是正在使用 "2" 服务已开启但在其他设备
-
-        public bool isHomeproxy()
-        {
-            return 1 == this.IsFixedEgressNode && this.EgressNodeId.Equals(this.Username);
-        }
-
-        public bool isHomeproxyOffline()
-        {
-            return 1 == this.IsFixedEgressNode && !this.EgressNodeId.Equals(this.Username) && !(1 == this.IsHomeproxyOnline);
-        }
-    }
-
 }
