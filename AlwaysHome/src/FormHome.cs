@@ -131,8 +131,8 @@ namespace AlwaysHome
                                 // allows more than one device and the count is below the maximum.
                                 // Example: MaxDeviceNum 3, CurrentDeviceNum 2 restarts;
                                 // CurrentDeviceNum 3 stops.
-                                DeviceInfo deviceInfo2 = DeviceInfo.getDeviceInfo();
-                                if (userConfigurationInfo.DeviceIdentifier == null || !userConfigurationInfo.DeviceIdentifier.Equals(deviceInfo2.DeviceIdentifier))
+                                DeviceInfo deviceInfo = DeviceInfo.getDeviceInfo();
+                                if (userConfigurationInfo.DeviceIdentifier == null || !userConfigurationInfo.DeviceIdentifier.Equals(deviceInfo.DeviceIdentifier))
                                 {
                                     if (userConfigurationInfo.MaxDeviceNum == 1 || userConfigurationInfo.CurrentDeviceNum >= userConfigurationInfo.MaxDeviceNum)
                                     {
@@ -607,7 +607,7 @@ namespace AlwaysHome
                 }
             }
 
-            List<string> proPlicVCRuntime = new List<string>();
+            List<string> productNames = new List<string>();
 
             for (uint i = 0; ; i++)
             {
@@ -621,7 +621,7 @@ namespace AlwaysHome
                 uint ret = (uint)MsiInterop.MsiGetProductInfo(productCode.ToString(), "ProductName", value, ref dataSize);
                 if (ret == 0)
                 {
-                    proPlicVCRuntime.Add(value.ToString());
+                    productNames.Add(value.ToString());
                     if (sysIs64Bit)
                     {
                         if (value.ToString().ToLower().Contains("runtime - 14") && value.ToString().ToLower().Contains("x64"))
@@ -715,12 +715,12 @@ namespace AlwaysHome
                     Program.frontForm = Program.loginForm;
                     return;
                 }
-                DeviceInfo deviceInfo2 = DeviceInfo.getDeviceInfo();
+                DeviceInfo deviceInfo = DeviceInfo.getDeviceInfo();
                 if (userConfigurationInfo.PlanStatus.Equals("Normal"))
                 {
                     // Another device holds the service. A one-device plan asks the user to
                     // confirm; a larger plan refuses once CurrentDeviceNum reaches MaxDeviceNum.
-                    if (userConfigurationInfo.ServiceInUse.Equals("true") && (userConfigurationInfo.DeviceIdentifier == null || !userConfigurationInfo.DeviceIdentifier.Equals(deviceInfo2.DeviceIdentifier)))
+                    if (userConfigurationInfo.ServiceInUse.Equals("true") && (userConfigurationInfo.DeviceIdentifier == null || !userConfigurationInfo.DeviceIdentifier.Equals(deviceInfo.DeviceIdentifier)))
                     {
                         if (userConfigurationInfo.MaxDeviceNum == 1)
                         {

@@ -54,17 +54,17 @@ namespace AlwaysHome
 			{
 				Directory.CreateDirectory(loginPath);
 			}
-			string text = loginPath + "\\user.dat";
-			if (!File.Exists(text))
+			string userDataPath = loginPath + "\\user.dat";
+			if (!File.Exists(userDataPath))
 			{
-				File.Create(text).Dispose();
+				File.Create(userDataPath).Dispose();
 			}
-			StreamReader streamReader = new StreamReader(text, Encoding.ASCII);
+			StreamReader streamReader = new StreamReader(userDataPath, Encoding.ASCII);
 			string json = Utils.DecryptDES(streamReader.ReadToEnd(), "readywok");
 			streamReader.Close();
-			bool flag = false;
-			string text2 = "";
-			string text3 = "";
+			bool isLoggedIn = false;
+			string cookie = "";
+			string csrfToken = "";
 			if (json.Length > 0)
 			{
 				JsonTextReader jsonTextReader = new JsonTextReader(new StringReader(json));
@@ -82,11 +82,11 @@ namespace AlwaysHome
 						}
 						if (jsonTextReader.TokenType == JsonToken.PropertyName && jsonTextReader.Value.ToString().Equals("cookie"))
 						{
-							text2 = jsonTextReader.ReadAsString();
+							cookie = jsonTextReader.ReadAsString();
 						}
 						if (jsonTextReader.TokenType == JsonToken.PropertyName && jsonTextReader.Value.ToString().Equals("csrftoken"))
 						{
-							text3 = jsonTextReader.ReadAsString();
+							csrfToken = jsonTextReader.ReadAsString();
 						}
 						if (jsonTextReader.TokenType == JsonToken.PropertyName && jsonTextReader.Value.ToString().Equals("current_ip"))
 						{
@@ -114,17 +114,17 @@ namespace AlwaysHome
 						}
 						if (jsonTextReader.TokenType == JsonToken.PropertyName && jsonTextReader.Value.ToString().Equals("isLoggedIn") && jsonTextReader.ReadAsString().Equals("1"))
 						{
-							flag = true;
+							isLoggedIn = true;
 						}
 					}
 				}
 				jsonTextReader.Close();
 			}
 			AppConstant.deviceIdentifier = DeviceInfo.getDeviceInfo().DeviceIdentifier;
-			if (flag && text2.Length > 0 && text3.Length > 0)
+			if (isLoggedIn && cookie.Length > 0 && csrfToken.Length > 0)
 			{
-				AppConstant.COOKIE = text2;
-				AppConstant.CSRFTOKEN = text3;
+				AppConstant.COOKIE = cookie;
+				AppConstant.CSRFTOKEN = csrfToken;
 				AppConstant.username = textBoxAccount.Text;
 				AppConstant.password = textBoxPassword.Text;
 			}
@@ -208,27 +208,27 @@ namespace AlwaysHome
 				}
 				else
 				{
-					string text = textBoxAccount.Text.Trim();
-					string text2 = textBoxPassword.Text.Trim();
-					if (!IsEmail(text))
+					string username = textBoxAccount.Text.Trim();
+					string password = textBoxPassword.Text.Trim();
+					if (!IsEmail(username))
 					{
 						MessageBox.Show("Incorrect email address, please double check.");
 						base.Cursor = Cursors.Default;
 					}
-					else if (text2.Length == 0)
+					else if (password.Length == 0)
 					{
 						MessageBox.Show("Please input your password.");
 						base.Cursor = Cursors.Default;
 					}
 					else
 					{
-						int num = UserHttpManager.getInstance().Login(text, text2);
-						if (num == -1)
+						int loginResult = UserHttpManager.getInstance().Login(username, password);
+						if (loginResult == -1)
 						{
 							MessageBox.Show("Can not connect to service. Please check your network and try again. If this problem persist, please contact support@talvalin.example");
 							base.Cursor = Cursors.Default;
 						}
-						else if (num == 3)
+						else if (loginResult == 3)
 						{
 							MessageBox.Show("Email or Password incorrect");
 							base.Cursor = Cursors.Default;
@@ -236,8 +236,8 @@ namespace AlwaysHome
 						else
 						{
 							AppConstant.save_password = checkBoxSavePassword.Checked;
-							AppConstant.username = text;
-							AppConstant.password = text2;
+							AppConstant.username = username;
+							AppConstant.password = password;
 							SaveConstant();
 							Program.frontForm = Program.homeForm;
 							Program.homeForm.Show();

@@ -20,8 +20,8 @@ namespace AlwaysHome
         [DllImport("User32.dll", CharSet = CharSet.Auto)]
         private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
 
-        const int WS_SHOWNORMAL = 0x01;
-        const int WS_RESTORE = 9;
+        const int SW_SHOWNORMAL = 0x01;
+        const int SW_RESTORE = 9;
 
         [DllImport("User32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -61,7 +61,7 @@ namespace AlwaysHome
                     // alone would leave it minimized.
                     if (IsIconic(process.MainWindowHandle))
                     {
-                        ShowWindow(process.MainWindowHandle, WS_RESTORE);
+                        ShowWindow(process.MainWindowHandle, SW_RESTORE);
                     }
                     SetForegroundWindow(process.MainWindowHandle);
                     // Kill rather than a plain return so this duplicate ends at once, before any

@@ -118,7 +118,7 @@ namespace AlwaysHome
             Refresh();
         }
 
-        private Thread td;
+        private Thread waveThread;
 
         public void Draw(Color playColor, Color stopColor, int duration)
         {
@@ -134,8 +134,8 @@ namespace AlwaysHome
             IsStopPlaying = false;
 
             ParameterizedThreadStart ParStart = new ParameterizedThreadStart(playWaveThread);
-            td = new Thread(ParStart);
-            td.Start(this);
+            waveThread = new Thread(ParStart);
+            waveThread.Start(this);
         }
 
         public void DrawWave()
@@ -231,7 +231,7 @@ namespace AlwaysHome
                 IsStopPlaying = true;
                 await Task.Run(() =>
                 {
-                    while (td.IsAlive)
+                    while (waveThread.IsAlive)
                     {
                         Thread.Sleep(100);
                     }

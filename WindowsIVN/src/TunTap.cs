@@ -271,11 +271,11 @@ namespace WindowsIVN
                   (nint)0);
 
                 int len;
-                nint ptrtme = Marshal.AllocHGlobal(4);
-                Marshal.WriteInt32(ptrtme, 1);
+                nint ptrMediaStatus = Marshal.AllocHGlobal(4);
+                Marshal.WriteInt32(ptrMediaStatus, 1);
                 // Function 6 with the value 1 sets the adapter media status to connected.
-                DeviceIoControl(ptrTun, TAP_CONTROL_CODE(6, METHOD_BUFFERED), ptrtme, (UInt32)4, ptrtme, (UInt32)4, out len, (nint)0);
-                Marshal.FreeHGlobal(ptrtme);
+                DeviceIoControl(ptrTun, TAP_CONTROL_CODE(6, METHOD_BUFFERED), ptrMediaStatus, (UInt32)4, ptrMediaStatus, (UInt32)4, out len, (nint)0);
+                Marshal.FreeHGlobal(ptrMediaStatus);
 
                 nint ptrip = System.Runtime.InteropServices.Marshal.AllocHGlobal(3 * 4);
                 IPAddress addr_tap_ip = IPAddress.Parse("172.29.143.147");
@@ -463,9 +463,9 @@ namespace WindowsIVN
             try
             {
                 byte[] buffer = new byte[len];
-                using (UnmanagedMemoryStream stream1 = new UnmanagedMemoryStream((byte*)pData, len))
+                using (UnmanagedMemoryStream stream = new UnmanagedMemoryStream((byte*)pData, len))
                 {
-                    stream1.Read(buffer, 0, len);
+                    stream.Read(buffer, 0, len);
                 }
 
                 // Enqueue and Set happen under the same lock the reader uses for Dequeue, so a
