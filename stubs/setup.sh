@@ -28,7 +28,6 @@ cat > "$HOME/.mono/config" <<CONFIG
   <dllmap dll="i:wininet.dll" target="$winapi"/>
   <dllmap dll="i:msi.dll" target="$winapi"/>
   <dllmap dll="i:kernel32.dll" target="$winapi"/>
-  <dllmap dll="i:kernel32.dll " target="$winapi"/>
   <dllmap dll="i:iphlpapi.dll" target="$winapi"/>
   <dllmap dll="i:libivn.dll" target="$top/stubs/libivn/libivn.so"/>
 </configuration>

@@ -88,7 +88,7 @@ namespace WindowsIVN
                                          out Int32 lpBytesReturned,
                                          nint lpOverlapped);
 
-        [DllImport("kernel32.dll ")]
+        [DllImport("kernel32.dll")]
         private static extern bool CloseHandle(nint hd);
 
         [DllImport("libivn.dll", CallingConvention = CallingConvention.StdCall)]
