@@ -250,19 +250,19 @@ namespace AlwaysHome
         {
             Action<string> actionStart = (x) =>
             {
-                lblStart.Text = x.ToString();
+                lblStart.Text = x;
             };
             lblStart.Invoke(actionStart, "Start: " + AppConstant.startTime.ToString());
 
             Action<string> actionEnd = (x) =>
             {
-                lblEnd.Text = x.ToString();
+                lblEnd.Text = x;
             };
             lblEnd.Invoke(actionEnd, "End: " + AppConstant.expireTime.ToString());
 
             Action<string> actionPlan = (x) =>
             {
-                lblPlan.Text = x.ToString();
+                lblPlan.Text = x;
             };
             lblPlan.Invoke(actionPlan, string.Format("Plan balance: {0} days", ((int)(AppConstant.expireTime - System.DateTime.Now).TotalDays + 1)));
         }
@@ -274,7 +274,7 @@ namespace AlwaysHome
             string time = string.Format("{0:D3}:{1:D2}:{2:D2}", refreshTimeControlCount / 3600, (refreshTimeControlCount % 3600) / 60, (refreshTimeControlCount % 60));
             Action<string> actionTime = (x) =>
             {
-                lblDurtaion.Text = x.ToString();
+                lblDurtaion.Text = x;
             };
             lblDurtaion.Invoke(actionTime, time);
         }
@@ -612,13 +612,13 @@ namespace AlwaysHome
             for (uint i = 0; ; i++)
             {
                 StringBuilder productCode = new StringBuilder(39); // GUID + null character
-                if ((uint)MsiInterop.MsiEnumProducts(i, productCode) != 0)
+                if (MsiInterop.MsiEnumProducts(i, productCode) != 0)
                     break;
                 // dataSize gives the buffer capacity on entry; a product whose name does not fit
                 // returns nonzero and is skipped.
                 UInt32 dataSize = 512;
                 StringBuilder value = new StringBuilder((int)dataSize);
-                uint ret = (uint)MsiInterop.MsiGetProductInfo(productCode.ToString(), "ProductName", value, ref dataSize);
+                uint ret = MsiInterop.MsiGetProductInfo(productCode.ToString(), "ProductName", value, ref dataSize);
                 if (ret == 0)
                 {
                     productNames.Add(value.ToString());

@@ -132,11 +132,9 @@ namespace AlwaysHome
 
 		public bool getIsLogin()
 		{
-			bool result = false;
 			lock (isLoginLock)
 			{
-				result = isLogin;
-				return result;
+				return isLogin;
 			}
 		}
 
@@ -150,7 +148,7 @@ namespace AlwaysHome
 
 		public static bool IsEmail(string str_Email)
 		{
-			return Regex.IsMatch(str_Email, ".+@.+\\.[a-z]+", RegexOptions.IgnoreCase);
+			return Regex.IsMatch(str_Email, AppConstant.EMAIL_PARTTEN, RegexOptions.IgnoreCase);
 		}
 
 		public void SaveConstant()
@@ -243,7 +241,7 @@ namespace AlwaysHome
 							Program.homeForm.Show();
 							base.Cursor = Cursors.Default;
 							Hide();
-							setIsLogin(value: true);
+							setIsLogin(true);
 						}
 					}
 				}
@@ -287,7 +285,7 @@ namespace AlwaysHome
 		private void logoutToolStripMenuItem_Click(object sender, EventArgs e)
 		{
 			UserHttpManager.getInstance().Logout();
-			setIsLogin(value: false);
+			setIsLogin(false);
 			Program.homeForm.StopIVN();
 			Program.homeForm.Hide();
 			Program.loginForm.ClearLoginInfo();

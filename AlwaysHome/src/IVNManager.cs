@@ -82,7 +82,6 @@ namespace AlwaysHome
         private void ivnLogThreadFunc(object arg)
         {
             Process ivn_process = (Process)arg;
-            char[] buf = new char[256];
             System.Threading.Tasks.Task<string> outLine = ivn_process.StandardOutput.ReadLineAsync();
             System.Threading.Tasks.Task<string> errLine = ivn_process.StandardError.ReadLineAsync();
 
@@ -133,12 +132,10 @@ namespace AlwaysHome
 
         public string ReadIVNLog()
         {
-            string ret = "";
             lock (ivnLogLock)
             {
-                ret = ivnLog;
+                return ivnLog;
             }
-            return ret;
         }
 
         public bool IsIVNProcessAlive()
@@ -221,8 +218,6 @@ namespace AlwaysHome
         /// </summary>
         private void ivnPipeThread(object arg)
         {
-            IVNManager manager = (IVNManager)arg;
-
             // Foreign clients are disconnected and the server waits again, so a stray connection
             // cannot take the single pipe slot.
             while (true)
@@ -293,7 +288,7 @@ namespace AlwaysHome
                                 long flow = Convert.ToInt64(flows[0]) + Convert.ToInt64(flows[1]);
                                 // Raises the event with no null check, so a handler must be
                                 // attached before traffic arrives; the same holds for ivnCommand.
-                                ivnTraffic((flow));
+                                ivnTraffic(flow);
                             }
                             continue;
                         }

@@ -9,9 +9,9 @@ namespace WindowsInstaller
     class MsiInterop
     {
         [DllImport("msi.dll", CharSet = CharSet.Auto)]
-        public static extern int MsiEnumProducts(uint iProductIndex, StringBuilder lpProductBuf);
+        public static extern uint MsiEnumProducts(uint iProductIndex, StringBuilder lpProductBuf);
 
         [DllImport("msi.dll", CharSet = CharSet.Auto)]
-        public static extern int MsiGetProductInfo(string szProduct, string szProperty, StringBuilder lpValueBuf, ref uint pcchValueBuf);
+        public static extern uint MsiGetProductInfo(string szProduct, string szProperty, StringBuilder lpValueBuf, ref uint pcchValueBuf);
     }
 }

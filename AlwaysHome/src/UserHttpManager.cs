@@ -148,7 +148,6 @@ namespace AlwaysHome
         }
         public bool Logout()
         {
-            string url = "https://" + GetCurrentIp() + "/logout/";
             StringBuilder jsonstr = new StringBuilder();
             StringWriter sw = new StringWriter(jsonstr);
 
@@ -197,7 +196,6 @@ namespace AlwaysHome
         }
         public string getUpdateInfo(string ip)
         {
-            string url = "https://" + ip + "/windows-version-info/";
             var respHeaderDic = new Dictionary<string, string>();
             var reqHeaderDic = new Dictionary<string, string>();
             string respPayload = "";

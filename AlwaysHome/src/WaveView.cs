@@ -69,12 +69,12 @@ namespace AlwaysHome
 
             for (int i = 0; i < caller.PlayDuration * 20 - smoothTime; i++)
             {
-                caller.Invoke(DelegateInvoke, ((float)((caller.PlayDuration * 20) - i)) / ((float)(caller.PlayDuration * 20)));
+                caller.Invoke(DelegateInvoke, (float)(caller.PlayDuration * 20 - i) / (caller.PlayDuration * 20));
                 Thread.Sleep(50);
             }
             while (!caller.IsStopPlaying)
             {
-                caller.Invoke(DelegateInvoke, ((float)smoothTime) / ((float)(caller.PlayDuration * 20)));
+                caller.Invoke(DelegateInvoke, (float)smoothTime / (caller.PlayDuration * 20));
                 Thread.Sleep(50);
             }
         }

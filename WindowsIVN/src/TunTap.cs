@@ -20,7 +20,7 @@ namespace WindowsIVN
     /// </summary>
     class TunTap
     {
-        private static nint ptrTun = (nint)0;
+        private static nint ptrTun = 0;
         private static NetworkInterface iface = null;
         private static string interfaceName = "tap";
         /// <summary>
@@ -268,13 +268,13 @@ namespace WindowsIVN
                 ptrTun = CreateFile("\\\\.\\Global\\" + iface.Id.ToString() + ".tap",
                   FileAccess.ReadWrite, FileShare.ReadWrite,
                   0, FileMode.Open, FILE_FLAG_OVERLAPPED | FILE_ATTRIBUTE_SYSTEM,
-                  (nint)0);
+                  0);
 
                 int len;
                 nint ptrMediaStatus = Marshal.AllocHGlobal(4);
                 Marshal.WriteInt32(ptrMediaStatus, 1);
                 // Function 6 with the value 1 sets the adapter media status to connected.
-                DeviceIoControl(ptrTun, TAP_CONTROL_CODE(6, METHOD_BUFFERED), ptrMediaStatus, (UInt32)4, ptrMediaStatus, (UInt32)4, out len, (nint)0);
+                DeviceIoControl(ptrTun, TAP_CONTROL_CODE(6, METHOD_BUFFERED), ptrMediaStatus, 4, ptrMediaStatus, 4, out len, 0);
                 Marshal.FreeHGlobal(ptrMediaStatus);
 
                 nint ptrip = System.Runtime.InteropServices.Marshal.AllocHGlobal(3 * 4);
@@ -289,7 +289,7 @@ namespace WindowsIVN
                 Marshal.WriteInt32(ptrip, 8, 0xffffff);
                 // Function 10 configures the adapter in TUN mode with the local address, network
                 // and mask above.
-                DeviceIoControl(ptrTun, TAP_CONTROL_CODE(10, METHOD_BUFFERED), ptrip, (UInt32)(3 * 4), ptrip, (UInt32)(3 * 4), out len, (nint)0);
+                DeviceIoControl(ptrTun, TAP_CONTROL_CODE(10, METHOD_BUFFERED), ptrip, 3 * 4, ptrip, 3 * 4, out len, 0);
                 Marshal.FreeHGlobal(ptrip);
 
                 NetworkInterface iface_new = GetDeviceIface();
