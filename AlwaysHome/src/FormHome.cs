@@ -36,7 +36,7 @@ namespace AlwaysHome
         private Thread ivn_health;
         private string referral_code = "";
         private bool ivn_health_doing = false;
-        EventWaitHandle heathEventObject = new EventWaitHandle(false, EventResetMode.AutoReset);
+        EventWaitHandle healthEventObject = new EventWaitHandle(false, EventResetMode.AutoReset);
         bool isStarting = false;
         bool isNetworkConnected = true;
         bool isSuspend = false;
@@ -53,7 +53,7 @@ namespace AlwaysHome
 
         /// <summary>
         /// The health thread starts once and lives for the life of the form, idle on
-        /// heathEventObject.
+        /// healthEventObject.
         /// </summary>
         public FormHome()
         {
@@ -77,7 +77,7 @@ namespace AlwaysHome
             {
                 // Auto-reset handle: each Set releases one pass, and several Sets made before the
                 // wait collapse into one.
-                form.heathEventObject.WaitOne();
+                form.healthEventObject.WaitOne();
                 System.Console.WriteLine("Child Thread Exit at " + DateTime.Now);
                 // Signals arriving after StopIVN cleared ivn_health_doing, or after logout, are
                 // ignored without a server query.
@@ -314,7 +314,7 @@ namespace AlwaysHome
         /// </summary>
         public void SetRestartEvent()
         {
-            heathEventObject.Set();
+            healthEventObject.Set();
         }
 
         /// <summary>
